@@ -1370,12 +1370,16 @@ namespace c_shell
             {
                 AppendTerminalLine("Prüfe TCP-Port " + port + " ...", Theme.Muted);
                 string tcpCheck = await TestTcpPortAsync(host, port, 5000);
+                // DisconnectSsh clears connectInProgress, so a Trennen during an await ends the
+                // attempt here and leaves the window as DisconnectSsh left it.
+                if (!connectInProgress) return;
                 // A non-empty result from the TCP probe is the error text. The attempt stops
                 // before any SSH client is created.
                 if (!string.IsNullOrEmpty(tcpCheck)) { FinishFailedConnect(tcpCheck); return; }
 
                 AppendTerminalLine("TCP-Port erreichbar. Starte SSH-Handshake ...", Theme.Muted);
                 newClient = await SshSessionService.ConnectAsync(connectProfile, TimeSpan.FromSeconds(20), CreateHostKeyValidator(host, port), appSettings.EnableKeepAlive, appSettings.KeepAliveSeconds);
+                if (!connectInProgress) { newClient.Dispose(); return; }
                 // Assigned only after ConnectAsync returns, so a failed handshake never leaves a
                 // half-built client in the field.
                 sshClient = newClient;
@@ -1908,10 +1912,12 @@ namespace c_shell
 
         /// <summary>
         /// Resets the state after a failed attempt and reports the message. It clears sshClient
-        /// because the callers have already disposed the failed client.
+        /// because the callers have already disposed the failed client. An attempt that
+        /// DisconnectSsh has already ended is not reported.
         /// </summary>
         private void FinishFailedConnect(string message)
         {
+            if (!connectInProgress) return;
             sshClient = null;
             connected = false;
             connectInProgress = false;
