@@ -254,10 +254,7 @@ namespace c_shell.Tests
             Run("sh", "-c \"id " + PasswordUser + " >/dev/null 2>&1 || useradd -m -s /bin/sh " + PasswordUser + "\"");
             SetPassword(Password);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
             string config = Path.Combine(Dir, "sshd_config");
             File.WriteAllText(config, "Port " + Port + "\nListenAddress 127.0.0.1\nHostKey " + HostKey +
                 "\nPidFile " + Path.Combine(Dir, "sshd.pid") + "\nStrictModes no\nAuthorizedKeysFile " + ClientKey +
@@ -266,6 +263,18 @@ namespace c_shell.Tests
             sshd.ErrorDataReceived += delegate { };
             sshd.BeginErrorReadLine();
             for (int i = 0; i < 100 && SshSessionService.TestTcpPortAsync("127.0.0.1", Port, 500).Result != null; i++) Thread.Sleep(100);
+        }
+
+        /// <summary>
+        /// A port on 127.0.0.1 that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public string HostKey { get { return Path.Combine(Dir, "host_key"); } }

@@ -3,7 +3,6 @@
  * OpenSSH server, then the settings, secret, host-key, reconnect, key and terminal rules.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -37,12 +36,7 @@ namespace c_shell.Tests
             key.PrivateKeyPath = Path.Combine(server.Dir, "fehlt");
             await Assert.ThrowsAsync<FileNotFoundException>(() => SshSessionService.ConnectAsync(key, timeout, server.Validate, false, 30));
 
-            using (SlowRelay closed = new SlowRelay(server.Port, TimeSpan.Zero))
-            {
-                int port = closed.Port;
-                closed.Dispose();
-                Assert.StartsWith("TCP-Test fehlgeschlagen", await SshSessionService.TestTcpPortAsync("127.0.0.1", port, 2000));
-            }
+            Assert.StartsWith("TCP-Test fehlgeschlagen", await SshSessionService.TestTcpPortAsync("127.0.0.1", SshServer.FreePort(), 2000));
         }
 
         [Fact]
