@@ -290,7 +290,7 @@ namespace c_shell.Tests
         /// </summary>
         public void DropSessions()
         {
-            Run("sh", "-c \"pkill -f 'sshd: " + PasswordUser + "' || true\"");
+            Run("sh", "-c \"pkill -f '[s]shd: " + PasswordUser + "' || true\"");
         }
 
         public void Trust(AppSettings settings, int port)
