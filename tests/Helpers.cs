@@ -220,11 +220,11 @@ namespace c_shell.Tests
         }
 
         /// <summary>
-        /// Types the password into the quick field and clicks Verbinden.
+        /// Types the password or key passphrase into the quick field and clicks Verbinden.
         /// </summary>
-        public static async Task Connect(MainForm form, SshServer server)
+        public static async Task Connect(MainForm form, string secret)
         {
-            Get<TextBox>(form, "passwordBox").Text = server.Password;
+            Get<TextBox>(form, "passwordBox").Text = secret;
             Get<Button>(form, "connectButton").PerformClick();
             await Until(() => Get<bool>(form, "connected"), "connected");
         }

@@ -43,7 +43,7 @@ namespace c_shell.Tests
             Ui.Run(async delegate
             {
                 MainForm form = await Ui.Open(Ui.ServerSettings(server));
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Ui.Line(form, "printf '\\033[1;31mrot\\033[0m-%s\\n' ok");
                 await Ui.Until(() => Ui.Terminal(form).Contains("rot-ok"), "shell output");
                 Assert.DoesNotContain("\u001b", Ui.Terminal(form));
@@ -61,9 +61,7 @@ namespace c_shell.Tests
                 settings.LastAuthMethod = "key";
                 settings.LastPrivateKeyPath = server.ClientKey;
                 MainForm form = await Ui.Open(settings);
-                Ui.Get<TextBox>(form, "passwordBox").Text = SshServer.KeyPassphrase;
-                Ui.Get<Button>(form, "connectButton").PerformClick();
-                await Ui.Until(() => Ui.Get<bool>(form, "connected"), "connected");
+                await Ui.Connect(form, SshServer.KeyPassphrase);
                 Assert.Contains("Login als " + Environment.UserName + " (Private Key)", Ui.Terminal(form));
             });
         }
@@ -77,12 +75,12 @@ namespace c_shell.Tests
                 settings.TrustedHostKeys.Clear();
                 MainForm form = await Ui.Open(settings);
                 Ui.Reply = delegate (Form dialog) { Ui.Click(dialog, "Yes"); };
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Assert.Equal(new[] { "c_shell Host-Key bestaetigen" }, Ui.Dialogs);
                 Assert.Equal(server.Fingerprint, Ui.Settings().Load().TrustedHostKeys.Single().Fingerprint);
 
                 Ui.Menu(form, "Trennen");
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Assert.Single(Ui.Dialogs);
 
                 AppSettings live = Ui.Get<AppSettings>(form, "appSettings");
@@ -109,7 +107,7 @@ namespace c_shell.Tests
             Ui.Run(async delegate
             {
                 MainForm form = await Ui.Open(Ui.ServerSettings(server));
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 int columns = Ui.Get<int>(form, "lastTerminalColumns");
                 form.Size = new System.Drawing.Size(1100, 700);
                 await Task.Delay(300);
@@ -126,7 +124,7 @@ namespace c_shell.Tests
             Ui.Run(async delegate
             {
                 MainForm form = await Ui.Open(Ui.ServerSettings(server));
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Ui.Menu(form, "Trennen");
                 Assert.False(Ui.Get<bool>(form, "connected"));
                 Assert.Null(Ui.Get<object>(form, "sshClient"));
@@ -173,7 +171,7 @@ namespace c_shell.Tests
                 AppSettings settings = Ui.ServerSettings(server);
                 settings.ReconnectOnConnectionLost = true;
                 MainForm form = await Ui.Open(settings);
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Ui.Get<System.Windows.Forms.Timer>(form, "keepAliveMonitorTimer").Interval = 300;
                 server.DropSessions();
                 await Ui.Until(() => Ui.Terminal(form).Contains("Auto-Reconnect erfolgreich."), "auto-reconnect");
@@ -383,7 +381,7 @@ namespace c_shell.Tests
             Ui.Run(async delegate
             {
                 MainForm form = await Ui.Open(Ui.ServerSettings(server));
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Ui.Menu(form, "Session-Logging aktivieren");
                 SessionLogger logger = Ui.Get<SessionLogger>(form, "sessionLogger");
                 Assert.True(logger.IsActive);
@@ -535,7 +533,7 @@ namespace c_shell.Tests
                 settings.LastHost = "";
                 MainForm form = await Ui.Open(settings);
                 Ui.Get<TextBox>(form, "hostBox").Text = "127.0.0.1";
-                await Ui.Connect(form, server);
+                await Ui.Connect(form, server.Password);
                 Ui.Menu(form, "Beenden");
                 Assert.True(form.IsDisposed);
                 Assert.False(Ui.Get<bool>(form, "connected"));
