@@ -3,8 +3,8 @@
  * Printable characters are copied, line feeds become Environment.NewLine, and carriage returns and
  * other control characters are dropped. ESC starts a sequence that ConsumeEscapeSequence skips,
  * passing complete CSI sequences on to HandleCsiSequence. Clear-screen forms and form feed call
- * clearTerminal, backspace calls applyBackspace with the text built so far, and no state is kept
- * between chunks.
+ * clearTerminal and drop the text built so far, backspace calls applyBackspace with that text, and
+ * no state is kept between chunks.
  */
 using System;
 using System.Text;
@@ -37,6 +37,10 @@ namespace c_shell
         private static string Process(string text, Action clearTerminal, Action<StringBuilder> applyBackspace)
         {
             StringBuilder output = new StringBuilder(text.Length);
+            // A clear also drops the text built so far in this chunk, so it does not reappear
+            // after the clear.
+            Action clearScreen = clearTerminal;
+            if (clearScreen != null) clearTerminal = delegate { output.Clear(); clearScreen(); };
 
             for (int i = 0; i < text.Length; i++)
             {

@@ -225,6 +225,8 @@ namespace c_shell.Tests
             Assert.Equal(0, clears);
             TerminalAnsiProcessor.Normalize("\u001B[H\u001B[2J\u001B[3J\u001Bc\f", clear, backspace);
             Assert.Equal(4, clears);
+            Assert.Equal("danach", TerminalAnsiProcessor.Normalize("vorher\u001B[2Jdanach", clear, backspace));
+            Assert.Equal("zwei", TerminalAnsiProcessor.Normalize("eins\fzwei", clear, backspace));
             Assert.Equal("", TerminalAnsiProcessor.Normalize("\u001B[31", clear, backspace));
         }
 
