@@ -1172,6 +1172,10 @@ namespace c_shell
                 KeyEventArgs keyEventArgs = new KeyEventArgs(keyData);
                 if (HandleConnectedSpecialKey(keyEventArgs)) return true;
             }
+            // Delete in an editable text box deletes a character there; the "Profil löschen"
+            // shortcut applies only outside such a box.
+            TextBoxBase editBox = Control.FromHandle(msg.HWnd) as TextBoxBase;
+            if (keyData == Keys.Delete && editBox != null && !editBox.ReadOnly) return false;
             return base.ProcessCmdKey(ref msg, keyData);
         }
 

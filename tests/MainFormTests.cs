@@ -260,6 +260,11 @@ namespace c_shell.Tests
                 Assert.Equal("2200", Ui.Get<TextBox>(form, "portBox").Text);
 
                 Ui.Reply = delegate (Form dialog) { Ui.Click(dialog, "No"); };
+                Func<Control, bool> delete = c => (bool)Ui.Call(form, "ProcessCmdKey", Message.Create(c.Handle, 0x100, new IntPtr((int)Keys.Delete), IntPtr.Zero), Keys.Delete);
+                int asked = Ui.Dialogs.Count;
+                Assert.False(delete(Ui.Get<TextBox>(form, "hostBox")));
+                Assert.True(delete(list));
+                Assert.Equal(asked + 1, Ui.Dialogs.Count);
                 Ui.Menu(form, "Profil löschen");
                 Assert.Single(Ui.Settings().Load().Profiles);
                 Ui.Reply = delegate (Form dialog) { Ui.Click(dialog, "Yes"); };
