@@ -112,13 +112,13 @@ namespace c_shell
 
         private string DecodeBytes(byte[] bytes, bool flush)
         {
-            if (bytes == null || bytes.Length == 0) return String.Empty;
+            if (bytes == null || (bytes.Length == 0 && !flush)) return String.Empty;
 
             // For example, a chunk ending in the first byte of a two-byte character gets no char
             // for that byte, so the byte stays in the decoder and is emitted with the next chunk.
             // With flush true, leftover bytes are emitted now.
+            // GetCharCount leaves the decoder as it is, so GetChars runs even for no chars.
             int count = decoder.GetCharCount(bytes, 0, bytes.Length, flush);
-            if (count <= 0) return String.Empty;
 
             char[] chars = new char[count];
             int decoded = decoder.GetChars(bytes, 0, bytes.Length, chars, 0, flush);
