@@ -274,9 +274,11 @@ namespace c_shell
         /// Builds the preview font from the current name and size, treating a blank name as
         /// Consolas. If constructing the font throws, the preview falls back to Consolas at the
         /// same size, so the exception does not escape the TextChanged or ValueChanged handler.
+        /// A replaced font belongs to the preview alone and is disposed.
         /// </summary>
         private void RefreshSampleFont()
         {
+            Font previousFont = sample.Font;
             try
             {
                 sample.Font = new Font(string.IsNullOrWhiteSpace(fontNameBox.Text) ? "Consolas" : fontNameBox.Text.Trim(), (float)fontSizeBox.Value, FontStyle.Regular);
@@ -285,6 +287,8 @@ namespace c_shell
             {
                 sample.Font = new Font("Consolas", (float)fontSizeBox.Value, FontStyle.Regular);
             }
+            // The setter keeps the old font when the new one equals it; that one stays.
+            if (sample.Font != previousFont) previousFont.Dispose();
         }
 
         private TabPage MakeOptionTab(string text)
