@@ -68,13 +68,13 @@ namespace c_shell
                 writer.WriteLine("End: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 writer.WriteLine("===== Ende =====");
                 writer.Flush();
-                writer.Dispose();
             }
             catch { }
             finally
             {
-                // The writer is cleared in finally, so IsActive turns false even when writing the
-                // footer fails.
+                // The writer is closed and cleared in finally, so the file is released and
+                // IsActive turns false even when writing the footer fails.
+                try { writer.Dispose(); } catch { }
                 writer = null;
             }
         }
