@@ -319,7 +319,7 @@ namespace c_shell
         {
             menuStrip = new MenuStrip();
             menuStrip.Dock = DockStyle.Fill;
-            menuStrip.BackColor = Color.FromArgb(24, 28, 34);
+            menuStrip.BackColor = Theme.MenuBack;
             menuStrip.ForeColor = Color.WhiteSmoke;
             menuStrip.RenderMode = ToolStripRenderMode.Professional;
             menuStrip.Renderer = new DarkToolStripRenderer();
@@ -422,7 +422,7 @@ namespace c_shell
         {
             ToolStripMenuItem item = new ToolStripMenuItem(text);
             item.ForeColor = Color.WhiteSmoke;
-            item.BackColor = Color.FromArgb(24, 28, 34);
+            item.BackColor = Theme.MenuBack;
             item.ShortcutKeys = shortcutKeys;
             item.ShowShortcutKeys = shortcutKeys != Keys.None;
             item.Click += handler;
@@ -438,11 +438,11 @@ namespace c_shell
             foreach (ToolStripItem item in items)
             {
                 item.ForeColor = Color.WhiteSmoke;
-                item.BackColor = Color.FromArgb(24, 28, 34);
+                item.BackColor = Theme.MenuBack;
                 ToolStripMenuItem menuItem = item as ToolStripMenuItem;
                 if (menuItem != null)
                 {
-                    menuItem.DropDown.BackColor = Color.FromArgb(31, 36, 42);
+                    menuItem.DropDown.BackColor = Theme.Panel;
                     menuItem.DropDown.ForeColor = Color.WhiteSmoke;
                     menuItem.DropDown.RenderMode = ToolStripRenderMode.Professional;
                     menuItem.DropDown.Renderer = new DarkToolStripRenderer();
@@ -695,7 +695,7 @@ namespace c_shell
 
             profileList = new ListBox();
             profileList.Dock = DockStyle.Fill;
-            profileList.BackColor = Color.FromArgb(18, 22, 26);
+            profileList.BackColor = Theme.Window;
             profileList.ForeColor = Theme.Text;
             profileList.BorderStyle = BorderStyle.FixedSingle;
             profileList.Font = new Font("Consolas", 10F, FontStyle.Regular);
@@ -836,7 +836,7 @@ namespace c_shell
         {
             statusStrip = new StatusStrip();
             statusStrip.Dock = DockStyle.Fill;
-            statusStrip.BackColor = Color.FromArgb(24, 28, 34);
+            statusStrip.BackColor = Theme.MenuBack;
             statusStrip.ForeColor = Color.Gainsboro;
 
             statusConnection = new ToolStripStatusLabel("Nicht verbunden");
