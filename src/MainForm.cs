@@ -2457,9 +2457,7 @@ namespace c_shell
             using (OptionsForm dialog = new OptionsForm(appSettings, this.settingsPath))
             {
                 dialog.OpenSettingsFolderRequested += OnOpenSettingsFolderClick;
-                // The "show settings path" request is wired to opening the settings file rather
-                // than to a message box.
-                dialog.ShowSettingsPathRequested += OnOpenSettingsFileClick;
+                dialog.OpenSettingsFileRequested += OnOpenSettingsFileClick;
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 dialog.ApplyTo(appSettings);
                 if (!appSettings.SavePasswords && previousSavePasswords) ProfileService.ClearStoredPasswords(appSettings);

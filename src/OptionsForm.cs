@@ -54,7 +54,7 @@ namespace c_shell
         /// anything itself, so with no subscriber those buttons do nothing.
         /// </summary>
         public event EventHandler OpenSettingsFolderRequested;
-        public event EventHandler ShowSettingsPathRequested;
+        public event EventHandler OpenSettingsFileRequested;
 
         public OptionsForm(AppSettings settings, string settingsPath)
         {
@@ -209,21 +209,21 @@ namespace c_shell
             pathBox.ForeColor = Theme.Text;
             profile.Controls.Add(pathBox);
 
-            Button openSettingsFolderOptions = MakeDialogButton("Ordner öffnen", 18, 172, 120, 30, Color.FromArgb(60, 74, 88), Color.WhiteSmoke);
+            Button openSettingsFolderButton = MakeDialogButton("Ordner öffnen", 18, 172, 120, 30, Color.FromArgb(60, 74, 88), Color.WhiteSmoke);
             // The buttons only forward to the events, and subscribers run while the dialog stays
             // open.
-            openSettingsFolderOptions.Click += delegate
+            openSettingsFolderButton.Click += delegate
             {
                 OnOpenSettingsFolderRequested();
             };
-            profile.Controls.Add(openSettingsFolderOptions);
+            profile.Controls.Add(openSettingsFolderButton);
 
-            Button showSettingsPathOptions = MakeDialogButton("Datei öffnen", 148, 172, 110, 30, Color.FromArgb(60, 74, 88), Color.WhiteSmoke);
-            showSettingsPathOptions.Click += delegate
+            Button openSettingsFileButton = MakeDialogButton("Datei öffnen", 148, 172, 110, 30, Color.FromArgb(60, 74, 88), Color.WhiteSmoke);
+            openSettingsFileButton.Click += delegate
             {
-                OnShowSettingsPathRequested();
+                OnOpenSettingsFileRequested();
             };
-            profile.Controls.Add(showSettingsPathOptions);
+            profile.Controls.Add(openSettingsFileButton);
 
             // A null profile list counts as zero; the label is a snapshot taken at construction
             // and is never refreshed.
@@ -347,10 +347,10 @@ namespace c_shell
                 handler(this, EventArgs.Empty);
         }
 
-        private void OnShowSettingsPathRequested()
+        private void OnOpenSettingsFileRequested()
         {
             // Same copy-then-check pattern as the folder event.
-            EventHandler handler = ShowSettingsPathRequested;
+            EventHandler handler = OpenSettingsFileRequested;
             if (handler != null)
                 handler(this, EventArgs.Empty);
         }
