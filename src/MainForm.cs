@@ -1128,7 +1128,7 @@ namespace c_shell
             char ch = e.KeyChar;
             // Enter, line feed, tab and backspace are swallowed here. Whatever they send comes
             // from the special-key path in KeyDown or ProcessCmdKey, not from this handler.
-            if (ch == (char)13 || ch == (char)10 || ch == (char)9 || ch == (char)8) { e.Handled = true; return; }
+            if (ch == '\r' || ch == '\n' || ch == '\t' || ch == '\b') { e.Handled = true; return; }
             if (!char.IsControl(ch)) { e.Handled = true; SendToShell(ch.ToString(), "Taste gesendet"); commandBox.Clear(); }
         }
 
