@@ -164,7 +164,7 @@ namespace c_shell
             catch (ObjectDisposedException)
             {
                 // Der Shell-Stream kann beim manuellen Disconnect bereits geschlossen
-                // sein, waehrend der Lesezyklus noch laeuft. Das ist fuer V1 erwartet.
+                // sein, waehrend der Lesezyklus noch laeuft. Das ist erwartet.
             }
             catch (Exception ex)
             {
